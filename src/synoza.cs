@@ -49,6 +49,9 @@ namespace synoza
 			System.Data.DataTable conTable = new System.Data.DataTable();
 			string strSql = string.Empty;
 
+			dtStart = dtStart.AddHours(-1 * utcOffset);
+			dtEnd = dtEnd.AddHours(-1 * utcOffset);
+
 			switch (strProvider)
 			{
 				case "System.Data.OracleClient":

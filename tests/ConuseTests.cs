@@ -55,6 +55,9 @@ namespace synoza.Tests
 			usage.Provider = "System.Data.SqlClient";
 			Assert.Equal(new[] {"beta 3 09:50", "alpha 2 09:30"},
 				Peaks(usage.getConcurrentServer(new DateTime(2026, 1, 5, 9, 0, 0), new DateTime(2026, 1, 5, 10, 0, 0))));
+			usage.UtcOffset = 2;
+			Assert.Equal(new[] {"beta 3 11:50", "alpha 2 11:30"},
+				Peaks(usage.getConcurrentServer(new DateTime(2026, 1, 5, 11, 0, 0), new DateTime(2026, 1, 5, 12, 0, 0))));
 		}
 
 		[Fact]
