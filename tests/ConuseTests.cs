@@ -42,9 +42,9 @@ namespace synoza.Tests
 		{
 			synoza.conuse usage = new synoza.conuse();
 			usage.ConnectionString = strConnectionString;
-			usage.UtcOffset = 2;
-			Assert.Equal(new[] {"Excel 3 12:00", "Word 2 11:40", "Paint 1 11:50"},
-				Peaks(usage.getConcurrentApplication(new DateTime(2026, 1, 5, 10, 0, 0), new DateTime(2026, 1, 5, 14, 0, 0))));
+			usage.UtcOffset = 2.5F;
+			Assert.Equal(new[] {"Excel 3 12:30", "Word 2 12:10", "Paint 1 12:20"},
+				Peaks(usage.getConcurrentApplication(new DateTime(2026, 1, 5, 10, 30, 0), new DateTime(2026, 1, 5, 14, 30, 0))));
 		}
 
 		[Fact]
@@ -55,9 +55,9 @@ namespace synoza.Tests
 			usage.Provider = "System.Data.SqlClient";
 			Assert.Equal(new[] {"beta 3 09:50", "alpha 2 09:30"},
 				Peaks(usage.getConcurrentServer(new DateTime(2026, 1, 5, 9, 0, 0), new DateTime(2026, 1, 5, 10, 0, 0))));
-			usage.UtcOffset = 2;
-			Assert.Equal(new[] {"beta 3 11:50", "alpha 2 11:30"},
-				Peaks(usage.getConcurrentServer(new DateTime(2026, 1, 5, 11, 0, 0), new DateTime(2026, 1, 5, 12, 0, 0))));
+			usage.UtcOffset = 2.5F;
+			Assert.Equal(new[] {"beta 3 12:20", "alpha 2 12:00"},
+				Peaks(usage.getConcurrentServer(new DateTime(2026, 1, 5, 11, 30, 0), new DateTime(2026, 1, 5, 12, 30, 0))));
 		}
 
 		[Fact]
