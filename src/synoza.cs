@@ -81,8 +81,7 @@ namespace synoza
 			string strLastObj = string.Empty;
 
 			int maxCon = 1;
-			System.DateTime actTime = new System.DateTime();
-			actTime = System.DateTime.Now;
+			System.DateTime actTime = System.DateTime.Now;
 
 			System.Data.SqlClient.SqlConnection myConnection = new System.Data.SqlClient.SqlConnection();
 			myConnection.ConnectionString = this.strConnectionString;
@@ -170,8 +169,7 @@ namespace synoza
 			string strLastObj = string.Empty;
 
 			int maxCon = 1;
-			System.DateTime actTime = new System.DateTime();
-			actTime = System.DateTime.Now;
+			System.DateTime actTime = System.DateTime.Now;
 
 			System.Data.OracleClient.OracleConnection myConnection = new System.Data.OracleClient.OracleConnection();
 			myConnection.ConnectionString = this.strConnectionString;
