@@ -114,16 +114,16 @@ namespace synoza
 			myConnection.Close();
 			if (dtSession.Rows.Count == 0)
 				return dtObjMx;
-			ConcurrentUsage.SDB_SESSIONRow dr1 = (ConcurrentUsage.SDB_SESSIONRow)dtSession.Rows[0];
-			strLastObj = dr1.OBJECTNAME;
-			System.DateTime lastTime = dr1.ts;
+			ConcurrentUsage.SDB_SESSIONRow drFirst = (ConcurrentUsage.SDB_SESSIONRow)dtSession.Rows[0];
+			strLastObj = drFirst.OBJECTNAME;
+			System.DateTime lastTime = drFirst.ts;
 
-			foreach(ConcurrentUsage.SDB_SESSIONRow dr2 in dtSession.Rows)
+			foreach(ConcurrentUsage.SDB_SESSIONRow drSession in dtSession.Rows)
 			{
-				strObjName = dr2.OBJECTNAME;
-				if (!dr2.IstsNull())
-					actTime = dr2.ts;
-				int type = dr2.type;
+				strObjName = drSession.OBJECTNAME;
+				if (!drSession.IstsNull())
+					actTime = drSession.ts;
+				int type = drSession.type;
 
 				if (strObjName != strLastObj)
 				{
@@ -201,16 +201,16 @@ namespace synoza
 			myConnection.Close();
 			if (dtSession.Rows.Count == 0)
 				return dtObjMx;
-			ConcurrentUsage.SDB_SESSIONRow dr1 = (ConcurrentUsage.SDB_SESSIONRow)dtSession.Rows[0];
-			strLastObj = dr1.OBJECTNAME;
-			System.DateTime lastTime = dr1.ts;
+			ConcurrentUsage.SDB_SESSIONRow drFirst = (ConcurrentUsage.SDB_SESSIONRow)dtSession.Rows[0];
+			strLastObj = drFirst.OBJECTNAME;
+			System.DateTime lastTime = drFirst.ts;
 
-			foreach(ConcurrentUsage.SDB_SESSIONRow dr2 in dtSession.Rows)
+			foreach(ConcurrentUsage.SDB_SESSIONRow drSession in dtSession.Rows)
 			{
-				strObjName = dr2.OBJECTNAME;
-				if (!dr2.IstsNull())
-					actTime = dr2.ts;
-				int type = dr2.type;
+				strObjName = drSession.OBJECTNAME;
+				if (!drSession.IstsNull())
+					actTime = drSession.ts;
+				int type = drSession.type;
 
 				if (strObjName != strLastObj)
 				{
